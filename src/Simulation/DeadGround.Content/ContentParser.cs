@@ -500,6 +500,16 @@ public static class ContentParser
         return defs;
     }
 
+    // An effect's numbers are read by their names, each one required; the slots it does not use stay 0.
+    private static EffectParams ParseEffectParams(JsonElement entry, string ownerId, EffectId effect, string file)
+    {
+        var names = EffectSchema.ParameterNames(effect);
+        Span<float> values = stackalloc float[3];
+        for (var k = 0; k < names.Count; k++)
+            values[k] = Require(entry, names[k], file).GetSingle();
+        return new EffectParams(values[0], values[1], values[2]);
+    }
+
     // Unknown names are input errors, with the owner named.
     private static TEnum ParseEnum<TEnum>(string? value, string entryId, string field) where TEnum : struct, Enum
     {

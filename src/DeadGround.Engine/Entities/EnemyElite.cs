@@ -1,0 +1,9 @@
+namespace DeadGround.Entities;
+
+public enum EnemyElite : byte
+{
+    None,
+    Armoured,
+    Hasted,
+    Splitting,
+}

@@ -1,0 +1,7 @@
+namespace DeadGround.Content;
+
+public enum BossKind
+{
+    Breaker,
+    Harrier,
+}

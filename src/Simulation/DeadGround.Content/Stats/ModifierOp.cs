@@ -1,0 +1,7 @@
+namespace DeadGround.Stats;
+
+public enum ModifierOp
+{
+    Add,
+    Multiply,
+}

@@ -1,0 +1,9 @@
+namespace DeadGround.Upgrades;
+
+public enum UpgradeCategory
+{
+    Offence,
+    Defence,
+    Utility,
+    Transformative,
+}
