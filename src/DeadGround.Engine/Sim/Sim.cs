@@ -1518,6 +1518,10 @@ public sealed class Sim
     private void EndAct()
     {
         SweepFloor();
+        if (Status == SimStatus.AwaitingUpgrade)
+        {
+            return; // a level's card comes first, or the boss's offer would take its place; the act ends next tick
+        }
 
         // Whatever is still on the floor goes with the arena.
         _enemies.Clear();
