@@ -112,7 +112,7 @@ void Report(ReadOnlySpan<SimEvent> events)
         switch (happened.Kind)
         {
             case SimEventKind.LevelUp when sim.Status != SimStatus.AwaitingUpgrade:
-                Print($"level {happened.Value}: no card left to take");
+                Print($"level {happened.Value}: no card on offer");
                 break;
             case SimEventKind.WaveCleared:
                 Print($"wave {happened.Value} cleared");
