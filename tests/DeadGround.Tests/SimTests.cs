@@ -210,6 +210,7 @@ public class SimTests
 
         TestContent.Play(sim, 20_000, TestContent.Hunt);
         Assert.Equal((SimStatus.PlayerWon, 2, 2), (sim.Status, sim.ActsCleared, sim.BossesKilled));
+        Assert.Equal(sim.Level, sim.UpgradesTaken.Count); // a card for each level gained, and the boss's legendary
     }
 
     [Theory]
