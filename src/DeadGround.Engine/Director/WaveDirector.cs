@@ -148,22 +148,7 @@ public sealed class WaveDirector
             total += _weights[k];
         }
 
-        var point = rng.NextFloat(0f, total);
-        var chosen = 0;
-        for (var k = 0; k < _weights.Length; k++)
-        {
-            if (_weights[k] <= 0f)
-            {
-                continue;
-            }
-            chosen = k;
-            if (point < _weights[k])
-            {
-                break;
-            }
-            point -= _weights[k];
-        }
-        return chosen;
+        return Math.Max(0, rng.NextWeighted(_weights, total)); // with no kind come yet, the first
     }
 
     /// <summary>A body came onto the floor; it costs its kind's spawn cost × <paramref name="scale"/>.</summary>

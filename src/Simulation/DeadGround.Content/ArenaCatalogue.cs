@@ -30,10 +30,10 @@ public sealed class ArenaCatalogue
     /// <summary>Fills <paramref name="into"/> with back-to-back Fisher–Yates shuffles of 0..count−1.</summary>
     internal static void Shuffle(ref Pcg32 rng, int count, int[] into)
     {
+        var order = new int[count];
         for (var start = 0; start < into.Length; start += count)
         {
             var length = Math.Min(count, into.Length - start);
-            var order = new int[count];
             for (var k = 0; k < count; k++)
             {
                 order[k] = k;

@@ -10,10 +10,8 @@ public sealed record ProgressionDef(
     float[] RarityWeights,
     IReadOnlyList<ActDef> Acts)
 {
-    private static ProgressionDef? _default;
-
     /// <summary>The shipped progression.json.</summary>
-    public static ProgressionDef Default => _default ??= ContentParser.ParseProgression(ContentPack.Shipped("progression.json"));
+    public static ProgressionDef Default => ContentPack.Default.Progression;
 
     /// <summary>The XP that reaching <paramref name="level"/> takes: XpBase × (level − 1)^XpExponent.</summary>
     public float XpForLevel(int level) => XpBase * MathF.Pow(level - 1, XpExponent);

@@ -45,4 +45,28 @@ public struct Pcg32
     }
 
     public float NextAngle() => NextFloat() * MathF.Tau;
+
+    /// <summary>
+    /// An index drawn by weight, from one draw over <paramref name="total"/>, the weights' sum; the last
+    /// positive weight takes any rounding left over. -1 when no weight is positive.
+    /// </summary>
+    public int NextWeighted(ReadOnlySpan<float> weights, float total)
+    {
+        var point = NextFloat(0f, total);
+        var chosen = -1;
+        for (var k = 0; k < weights.Length; k++)
+        {
+            if (weights[k] <= 0f)
+            {
+                continue;
+            }
+            chosen = k;
+            if (point < weights[k])
+            {
+                break;
+            }
+            point -= weights[k];
+        }
+        return chosen;
+    }
 }

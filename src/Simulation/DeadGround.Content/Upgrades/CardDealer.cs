@@ -58,23 +58,7 @@ public sealed class CardDealer
                 break;
             }
 
-            // Walk the weights to the drawn point; the last card in the draw takes any rounding left over.
-            var point = rng.NextFloat(0f, total);
-            var chosen = -1;
-            for (var i = 0; i < _weights.Length; i++)
-            {
-                if (_weights[i] <= 0f)
-                {
-                    continue;
-                }
-                chosen = i;
-                if (point < _weights[i])
-                {
-                    break;
-                }
-                point -= _weights[i];
-            }
-
+            var chosen = rng.NextWeighted(_weights, total);
             into[dealt++] = chosen;
             _weights[chosen] = 0f; // distinct cards in one offer
         }
