@@ -164,11 +164,15 @@ public class SimTests
     [Fact]
     public void KillsDropGemsWhoseXpPausesTheRunForCardsThatApplyWhenChosen()
     {
-        var pack = TestContent.Pack(documents => documents["upgrades.json"] = JsonNode.Parse("""
+        var pack = TestContent.Pack(documents =>
+        {
+            TestContent.OnlyEnemy(documents, "runner"); // runners die at the player's feet, where their gems fall
+            documents["upgrades.json"] = JsonNode.Parse("""
             { "upgrades": [
               { "id": "sharp", "name": "Sharp", "rarity": "Common", "category": "Offence", "modifiers": [ { "stat": "Damage", "op": "Multiply", "value": 2 } ] },
               { "id": "sturdy", "name": "Sturdy", "rarity": "Common", "category": "Defence", "modifiers": [ { "stat": "MaxHealth", "op": "Add", "value": 50 } ] } ] }
-            """)!, Sturdy);
+            """)!;
+        }, Sturdy);
         var sim = new Sim(6, pack, 0, 0);
         Assert.Throws<InvalidOperationException>(() => sim.ChooseUpgrade(0)); // nothing is on offer yet
         var events = TestContent.Play(sim, 5000, TestContent.Hunt, run => run.AwaitingChoice);
