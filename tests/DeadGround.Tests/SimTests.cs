@@ -146,6 +146,13 @@ public class SimTests
         TestContent.Play(blobs, 3000, TestContent.Hunt, run => run.Kills > 0);
         Assert.Contains(50f * 0.6f, blobs.Snapshot().EnemyMaxHealth.ToArray());
 
+        // Removal refunds what a body cost at its own scale (a whole blob costs 3 at 50 health), so when the wave
+        // clears, what stands is within its cleared fraction.
+        var held = false;
+        TestContent.Play(blobs, 3000, TestContent.Hunt, run => (held |= run.WavePhase == WavePhase.Hold) && run.WavePhase != WavePhase.Hold);
+        var standing = blobs.Snapshot().EnemyMaxHealth.ToArray().Sum(health => 3f * health / 50f);
+        Assert.True(standing <= 0.2f * blobs.SpentBudget, $"{standing} of {blobs.SpentBudget} stands");
+
         var elites = new Sim(4, TestContent.Pack(documents =>
         {
             TestContent.OnlyEnemy(documents, "runner");
@@ -215,6 +222,19 @@ public class SimTests
         TestContent.Play(sim, 20_000, TestContent.Hunt);
         Assert.Equal((SimStatus.PlayerWon, 2, 2), (sim.Status, sim.ActsCleared, sim.BossesKilled));
         Assert.Equal(sim.Level, sim.UpgradesTaken.Count); // a card for each level gained, and the boss's legendary
+
+        // A pulse takes 7 a tick off the boss from its arrival, so it falls on the tick its first blow kills the player:
+        // the run is lost, not won.
+        var even = TestContent.Pack(documents =>
+        {
+            Empty(documents);
+            documents["weapons.json"]["weapons"]![0]!["hooks"] = JsonNode.Parse(
+                """[ { "on": "Tick", "effect": "PulseAroundPlayer", "radius": 5000, "fraction": 0.5, "everyTicks": 1 } ]""");
+            documents["progression.json"]["acts"] = JsonNode.Parse("""[ { "waves": 1, "bossHealth": 2140 } ]""");
+        }, SimConfig.Default with { PlayerMaxHealth = 1f });
+        var last = new Sim(2, even, 0, 0);
+        TestContent.Play(last, 5000);
+        Assert.Equal((SimStatus.PlayerDead, 1, 0), (last.Status, last.BossesKilled, last.ActsCleared));
     }
 
     [Theory]

@@ -1509,7 +1509,7 @@ public sealed class Sim
             return;
         }
 
-        if (_boss.Index < 0 && Status != SimStatus.AwaitingBossReward)
+        if (_boss.Index < 0 && Status is not (SimStatus.AwaitingBossReward or SimStatus.PlayerDead))
         {
             EndAct();
         }
@@ -1595,7 +1595,9 @@ public sealed class Sim
             if (_enemies.Health[k] <= 0f)
             {
                 // The kill already emitted and counted inside Kill(); removal is silent.
-                _director.NoteRemoved(_enemies.Type[k], CostOf(_enemies.Elite[k]));
+                // A split body came at its kind's split scale (see Kill), and is refunded at what it was charged.
+                var scale = _enemies.Generation[k] > 0 ? _content.Enemies[_enemies.Type[k]].Tuning.SplitScale : 1f;
+                _director.NoteRemoved(_enemies.Type[k], CostOf(_enemies.Elite[k]) * scale);
                 NoteBossRemoved(k);
                 _enemies.RemoveAt(k);
                 NoteBossMoved(_enemies.Count, k);
@@ -1802,7 +1804,7 @@ public sealed class Sim
         var damage = DamageNow * parameters.P1;
         Emit(SimEventKind.Explosion, centre, Vec2.Zero, radius);
 
-        var hits = _enemyHash.Query(_enemies.Position, centre, radius + _content.Enemies.MaxRadius, _blast);
+        var hits = _enemyHash.Query(_enemies.Position, centre, radius + _hitMargin, _blast);
         for (var k = 0; k < hits; k++)
         {
             var e = _blast[k];
@@ -1965,7 +1967,7 @@ public sealed class Sim
         var strength = parameters.P2 / MathF.Max(travel, 0.0001f);
         Emit(SimEventKind.Explosion, _playerPosition, Vec2.Zero, radius);
 
-        var hits = _enemyHash.Query(_enemies.Position, _playerPosition, radius + _content.Enemies.MaxRadius, _blast);
+        var hits = _enemyHash.Query(_enemies.Position, _playerPosition, radius + _hitMargin, _blast);
         for (var k = 0; k < hits; k++)
         {
             var e = _blast[k];
