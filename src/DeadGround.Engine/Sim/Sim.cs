@@ -27,15 +27,15 @@ public sealed class Sim
     /// <remarks>The source id of the starting weapon's hooks, and of damage with no enemy behind it.</remarks>
     private const int WeaponSource = -1;
 
-    private readonly DeadGround.Content.ContentPack _content;
-    private readonly DeadGround.Content.WeaponDef _weapon;
+    private readonly ContentPack _content;
+    private readonly WeaponDef _weapon;
     private readonly int _weaponIndex;
     private float _aimRange; // this volley's placement range, from the input stream (0 = the far end)
     private readonly SimConfig _config;
     private readonly RunRng _rng;
     private readonly int[] _arenaSequence;
-    private DeadGround.Content.ArenaDef _arena;
-    private DeadGround.Content.CoverField _cover;
+    private ArenaDef _arena;
+    private CoverField _cover;
     private readonly EnemyPool _enemies;
     private readonly ProjectilePool _projectiles;
     private readonly GemPool _gems;
@@ -324,7 +324,7 @@ public sealed class Sim
         if (action == BossAction.Lunge)
         {
             var lunge = _content.Bosses[_boss.Def].Tuning;
-            return facing * (lunge.LungeDistance / (_boss.ActionTicks * DeadGround.Core.GameTime.SecondsPerTick));
+            return facing * (lunge.LungeDistance / (_boss.ActionTicks * GameTime.SecondsPerTick));
         }
 
         return Vec2.Zero;
@@ -337,7 +337,7 @@ public sealed class Sim
 
         if (_boss.Action == BossAction.Lunge)
         {
-            var intent = _boss.Locked * (tuning.LungeDistance / (_boss.ActionTicks * DeadGround.Core.GameTime.SecondsPerTick));
+            var intent = _boss.Locked * (tuning.LungeDistance / (_boss.ActionTicks * GameTime.SecondsPerTick));
             if (_boss.ActionLeft <= 0)
             {
                 _boss.Action = BossAction.None;
@@ -349,7 +349,7 @@ public sealed class Sim
         {
             // It holds its line to the end rather than bending back, which is the whole point of
             // having crouched onto it.
-            var claw = _boss.Locked * (tuning.DashDistance / (_boss.ActionTicks * DeadGround.Core.GameTime.SecondsPerTick));
+            var claw = _boss.Locked * (tuning.DashDistance / (_boss.ActionTicks * GameTime.SecondsPerTick));
             if (_boss.ActionLeft <= 0)
             {
                 EndStrike(index, tuning);
@@ -572,7 +572,7 @@ public sealed class Sim
             return;
         }
         var rate = MathF.Max(_config.KnockbackDecayFraction, 0.0001f);
-        _playerKnockback += direction * (units * rate / DeadGround.Core.GameTime.SecondsPerTick);
+        _playerKnockback += direction * (units * rate / GameTime.SecondsPerTick);
     }
 
     // ---- Legendary rewards: a boss kill offers cards from its own pool ----
@@ -669,7 +669,7 @@ public sealed class Sim
         _killsByType = new int[content.Enemies.Count];
         _offersByUpgrade = new int[content.Upgrades.Count];
 
-        _hooks = new List<ActiveHook>[Enum.GetValues<DeadGround.Upgrades.HookKind>().Length];
+        _hooks = new List<ActiveHook>[Enum.GetValues<HookKind>().Length];
         for (var k = 0;  k < _hooks.Length; k++)
         {
             _hooks[k] = [];
@@ -696,7 +696,7 @@ public sealed class Sim
     public int Tick { get; private set; }
 
     /// <summary>The arena the fight is in now; <see cref="ArenaIndex"/> is its index in the catalogue.</summary>
-    public DeadGround.Content.ArenaDef Arena => _arena;
+    public ArenaDef Arena => _arena;
 
     /// <summary>The index of the arena the fight is in now, into the content's arena catalogue.</summary>
     public int ArenaIndex { get; private set; }
@@ -737,7 +737,7 @@ public sealed class Sim
         }
         UpdateGems();
 
-        FireHooks(DeadGround.Upgrades.HookKind.Tick, _playerPosition, Vec2.Zero, 0f, -1);
+        FireHooks(HookKind.Tick, _playerPosition, Vec2.Zero, 0f, -1);
 
         UpdateSpawning();
         NoteClearedWaves();
@@ -1710,7 +1710,7 @@ public sealed class Sim
 
     /// <summary>Run every hook of a kind, in install order, with the raising tick's context.</summary>
     [HotPath]
-    private void FireHooks(DeadGround.Upgrades.HookKind kind, Vec2 position, Vec2 direction, float value, int subject)
+    private void FireHooks(HookKind kind, Vec2 position, Vec2 direction, float value, int subject)
     {
         var active = _hooks[(int)kind];
         var bit = 1 << (int)kind;
@@ -1725,46 +1725,46 @@ public sealed class Sim
         {
             switch (span[k].Effect)
             {
-                case DeadGround.Upgrades.EffectId.EchoRepeat:
+                case EffectId.EchoRepeat:
                     EchoRepeat(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.ExplodeOnHit:
+                case EffectId.ExplodeOnHit:
                     ExplodeOnHit(span[k].Params, position, subject);
                     break;
-                case DeadGround.Upgrades.EffectId.LifestealOnKill:
+                case EffectId.LifestealOnKill:
                     LifestealOnKill(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.ChainToNearby:
+                case EffectId.ChainToNearby:
                     ChainToNearby(span[k].Params, position, subject);
                     break;
-                case DeadGround.Upgrades.EffectId.HealthCostPerShot:
+                case EffectId.HealthCostPerShot:
                     HealthCostPerShot(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.PulseAroundPlayer:
+                case EffectId.PulseAroundPlayer:
                     PulseAroundPlayer(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.SplitOnHit:
+                case EffectId.SplitOnHit:
                     SplitOnHit(span[k].Params, position, direction, value);
                     break;
-                case DeadGround.Upgrades.EffectId.EmpowerAfterHit:
+                case EffectId.EmpowerAfterHit:
                     EmpowerAfterHit(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.EscalateOnWaveCleared:
+                case EffectId.EscalateOnWaveCleared:
                     _escalation += span[k].Params.P0;
                     break;
-                case DeadGround.Upgrades.EffectId.ResetEscalation:
+                case EffectId.ResetEscalation:
                     _escalation = 0f;
                     break;
-                case DeadGround.Upgrades.EffectId.HealOnWaveCleared:
+                case EffectId.HealOnWaveCleared:
                     HealOnWaveCleared(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.ImmuneToContactAtSpeed:
+                case EffectId.ImmuneToContactAtSpeed:
                     ImmuneToContactAtSpeed(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.BurstOnDodgeEnd:
+                case EffectId.BurstOnDodgeEnd:
                     BurstOnDodgeEnd(span[k].Params);
                     break;
-                case DeadGround.Upgrades.EffectId.ReviveOnLethalHit:
+                case EffectId.ReviveOnLethalHit:
                     ReviveOnLethalHit(span[k].Params);
                     break;
             }
@@ -1774,7 +1774,7 @@ public sealed class Sim
 
     /// <summary>Every Nth volley fires again at a damage fraction: a fresh volley, never a rate change.</summary>
     [HotPath]
-    private void EchoRepeat(in DeadGround.Upgrades.EffectParams parameters)
+    private void EchoRepeat(in EffectParams parameters)
     {
         var count = Math.Max(1, (int)parameters.P0);
         if (_volleysFired % count != 0)
@@ -1786,7 +1786,7 @@ public sealed class Sim
 
     /// <summary>A burst around the player every Nth tick.</summary>
     [HotPath]
-    private void PulseAroundPlayer(in DeadGround.Upgrades.EffectParams parameters)
+    private void PulseAroundPlayer(in EffectParams parameters)
     {
         var count = Math.Max(1, (int)parameters.P2);
         if (Tick % count != 0)
@@ -1798,7 +1798,7 @@ public sealed class Sim
 
     /// <summary>An explosion where the hit landed, the body already hit excluded.</summary>
     [HotPath]
-    private void ExplodeOnHit(in DeadGround.Upgrades.EffectParams parameters, Vec2 centre, int alreadyHit)
+    private void ExplodeOnHit(in EffectParams parameters, Vec2 centre, int alreadyHit)
     {
         var radius = parameters.P0;
         var damage = DamageNow * parameters.P1;
@@ -1823,7 +1823,7 @@ public sealed class Sim
 
     /// <summary>Heal on kill, up to a cap per 60-tick window.</summary>
     [HotPath]
-    private void LifestealOnKill(in DeadGround.Upgrades.EffectParams parameters)
+    private void LifestealOnKill(in EffectParams parameters)
     {
         if (Tick - _healWindowStart >= 60)
         {
@@ -1844,7 +1844,7 @@ public sealed class Sim
 
     /// <summary>Jump to the nearest other living body within the hop range, dealing a share of the damage.</summary>
     [HotPath]
-    private void ChainToNearby(in DeadGround.Upgrades.EffectParams parameters, Vec2 from, int alreadyHit)
+    private void ChainToNearby(in EffectParams parameters, Vec2 from, int alreadyHit)
     {
         var hops = Math.Max(1, (int)parameters.P0);
         var range = parameters.P1;
@@ -1893,7 +1893,7 @@ public sealed class Sim
 
     /// <summary>Two split shots off a hit, each carrying a share of the landed damage; split shots do not split again.</summary>
     [HotPath]
-    private void SplitOnHit(in DeadGround.Upgrades.EffectParams parameters, Vec2 at, Vec2 heading, float landed)
+    private void SplitOnHit(in EffectParams parameters, Vec2 at, Vec2 heading, float landed)
     {
         if (_hitFromSplit || heading.LengthSquared <= 0f)
         {
@@ -1909,14 +1909,14 @@ public sealed class Sim
 
     /// <summary>Scales damage for the hit-invulnerability window after the player is hurt.</summary>
     [HotPath]
-    private void EmpowerAfterHit(in DeadGround.Upgrades.EffectParams parameters)
+    private void EmpowerAfterHit(in EffectParams parameters)
     {
         _empowerScale = parameters.P0;
         _empoweredUntil = Tick + _hitInvulnerableTicks;
     }
 
     [HotPath]
-    private void HealOnWaveCleared(in DeadGround.Upgrades.EffectParams parameters)
+    private void HealOnWaveCleared(in EffectParams parameters)
     {
         var maxHealth = _stats[Stat.MaxHealth];
         if (_playerHealth <= 0f || _playerHealth >= maxHealth)
@@ -1927,7 +1927,7 @@ public sealed class Sim
     }
 
     [HotPath]
-    private void ImmuneToContactAtSpeed(in DeadGround.Upgrades.EffectParams parameters)
+    private void ImmuneToContactAtSpeed(in EffectParams parameters)
     {
         if (_incomingKind != DamageKind.Contact)
         {
@@ -1942,7 +1942,7 @@ public sealed class Sim
 
     /// <summary>Cancels a lethal hit once per act, restoring health and clearing the shells after this tick's steps.</summary>
     [HotPath]
-    private void ReviveOnLethalHit(in DeadGround.Upgrades.EffectParams parameters)
+    private void ReviveOnLethalHit(in EffectParams parameters)
     {
         if (_revivedThisAct || _incomingDamage < _playerHealth)
         {
@@ -1957,7 +1957,7 @@ public sealed class Sim
     }
 
     [HotPath]
-    private void BurstOnDodgeEnd(in DeadGround.Upgrades.EffectParams parameters)
+    private void BurstOnDodgeEnd(in EffectParams parameters)
     {
         var radius = parameters.P0;
         var damage = DamageNow * parameters.P1;
@@ -1987,7 +1987,7 @@ public sealed class Sim
 
     /// <summary>Costs health, clamped at 1 so the cost can never kill.</summary>
     [HotPath]
-    private void HealthCostPerShot(in DeadGround.Upgrades.EffectParams parameters)
+    private void HealthCostPerShot(in EffectParams parameters)
     {
         _playerHealth = MathF.Max(1f, _playerHealth - parameters.P0);
     }
