@@ -323,8 +323,8 @@ public sealed class Sim
 
         if (action == BossAction.Lunge)
         {
-            var lunge = _content.Bosses[_boss.Def].Tuning;
-            return facing * (lunge.LungeDistance / (_boss.ActionTicks * GameTime.SecondsPerTick));
+            var tuning = _content.Bosses[_boss.Def].Tuning;
+            return facing * (tuning.LungeDistance / (_boss.ActionTicks * GameTime.SecondsPerTick));
         }
 
         return Vec2.Zero;
@@ -1196,9 +1196,9 @@ public sealed class Sim
         for (var k = _gems.Count - 1; k >= 0; k--)
         {
             var toPlayer = _playerPosition - _gems.Position[k];
-            var distance = toPlayer.LengthSquared;
+            var distanceSquared = toPlayer.LengthSquared;
 
-            if (distance <= collectRange)
+            if (distanceSquared <= collectRange)
             {
                 var value = _gems.Value[k] * gemGain;
                 Emit(SimEventKind.GemCollected, _gems.Position[k], Vec2.Zero, value);
@@ -1206,7 +1206,7 @@ public sealed class Sim
                 GainXp(value);
                 continue;
             }
-            if (distance > pullInRange)
+            if (distanceSquared > pullInRange)
             {
                 continue;
             }
@@ -1868,24 +1868,24 @@ public sealed class Sim
     }
 
     [HotPath]
-    private int NearestOtherThan(Vec2 from, float range, int previous, int origin)
+    private int NearestOtherThan(Vec2 from, float range, int previous, int alreadyHit)
     {
         var hits = _enemyHash.Query(_enemies.Position, from, range + _content.Enemies.MaxRadius, _blast);
         var best = -1;
-        var bestDistance = float.MaxValue;
+        var bestDistanceSquared = float.MaxValue;
         for (var k = 0;  k < hits; k++)
         {
             var e = _blast[k];
-            if (e == previous || e == origin || _enemies.Health[e] <= 0f)
+            if (e == previous || e == alreadyHit || _enemies.Health[e] <= 0f)
             {
                 continue;
             }
-            var distance = _enemies.Position[e].DistanceSquaredTo(from);
-            if (distance >= bestDistance || distance > range * range)
+            var distanceSquared = _enemies.Position[e].DistanceSquaredTo(from);
+            if (distanceSquared >= bestDistanceSquared || distanceSquared > range * range)
             {
                 continue;
             }
-            bestDistance = distance;
+            bestDistanceSquared = distanceSquared;
             best = e;
         }
         return best;
@@ -2007,16 +2007,16 @@ public sealed class Sim
             }
             var position = _enemies.Position[k];
             var toPlayer = _playerPosition - position;
-            var distance = toPlayer.LengthSquared;
+            var distanceSquared = toPlayer.LengthSquared;
             var direction = toPlayer.Normalized(Vec2.Right);
 
             var def = _content.Enemies[_enemies.Type[k]];
             var intent = def.Archetype switch
             {
                 EnemyArchetype.Runner => RunnerIntent(k, def, direction),
-                EnemyArchetype.Lobber => LobberIntent(k, def, direction, distance),
-                EnemyArchetype.Charger => ChargerIntent(k, def, direction, distance),
-                EnemyArchetype.Orbiter => OrbiterIntent(k, def, direction, distance),
+                EnemyArchetype.Lobber => LobberIntent(k, def, direction, distanceSquared),
+                EnemyArchetype.Charger => ChargerIntent(k, def, direction, distanceSquared),
+                EnemyArchetype.Orbiter => OrbiterIntent(k, def, direction, distanceSquared),
                 EnemyArchetype.Shielder => ShielderIntent(k, def, direction),
                 EnemyArchetype.Boss => BossIntent(k),
                 _ => direction * _enemies.Speed[k],
